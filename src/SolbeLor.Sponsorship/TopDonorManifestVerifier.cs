@@ -1,0 +1,11 @@
+namespace SolbeLor.Sponsorship;
+
+public enum TopDonorManifestError
+{
+    None,
+    EnvelopeInvalid,
+    SignatureInvalid,
+    PayloadInvalid,
+    NotCurrentlyValid,
+    RollbackDetected
+}
