@@ -33,12 +33,12 @@ public class DonorLogoPolicyTests
 
     public static TheoryData<string, byte[]> HeaderForm => new()
     {
-        { "bit depth 16", Png.File(Png.Header(32, 32, depth: 16), Png.Data(32, 32), Png.End) },
-        { "colour type RGB", Png.File(Png.Header(32, 32, colour: 2), Png.Data(32, 32), Png.End) },
-        { "compression method 1", Png.File(Png.Header(32, 32, compression: 1), Png.Data(32, 32), Png.End) },
-        { "filter method 1", Png.File(Png.Header(32, 32, filter: 1), Png.Data(32, 32), Png.End) },
-        { "interlaced", Png.File(Png.Header(32, 32, interlace: 1), Png.Data(32, 32), Png.End) },
-        { "IHDR of 14 bytes", Png.File(Png.Header(32, 32, padding: 1), Png.Data(32, 32), Png.End) },
+        { "bit depth 16", WithHeader(Png.Header(32, 32, depth: 16)) },
+        { "colour type RGB", WithHeader(Png.Header(32, 32, colour: 2)) },
+        { "compression method 1", WithHeader(Png.Header(32, 32, compression: 1)) },
+        { "filter method 1", WithHeader(Png.Header(32, 32, filter: 1)) },
+        { "interlaced", WithHeader(Png.Header(32, 32, interlace: 1)) },
+        { "IHDR of 14 bytes", WithHeader(Png.Header(32, 32, padding: 1)) },
     };
 
     public static TheoryData<string, byte[]> ChunkOrderAndKinds => new()
@@ -72,6 +72,8 @@ public class DonorLogoPolicyTests
 
     [Theory, MemberData(nameof(ImageData))]
     public void RejectsImageDataThatIsNotItsScanlines(string rule, byte[] png) => AssertRejected(rule, png);
+
+    private static byte[] WithHeader(byte[] header) => Png.File(header, Png.Data(32, 32), Png.End);
 
     private static byte[] WithImageData(byte[] compressed)
         => Png.File(Png.Header(32, 32), Png.Chunk("IDAT", compressed), Png.End);
