@@ -10,7 +10,7 @@ public static class DonorLogoPolicy
     public const int MaximumLogoDimension = 2_048;
     private static ReadOnlySpan<byte> PngSignature =>
     [
-        (byte)137, (byte)80, (byte)78, (byte)71, (byte)13, (byte)10, (byte)26, (byte)10
+        137, 80, 78, 71, 13, 10, 26, 10
     ];
 
     public static bool IsValidPng(ReadOnlySpan<byte> bytes, out int width, out int height)
