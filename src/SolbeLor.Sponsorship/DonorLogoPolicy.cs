@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 
 namespace SolbeLor.Sponsorship;
 
@@ -144,7 +145,7 @@ public static class DonorLogoPolicy
         try
         {
             using var input = new MemoryStream(compressed, false);
-            using var inflater = new System.IO.Compression.ZLibStream(input, System.IO.Compression.CompressionMode.Decompress, leaveOpen: false);
+            using var inflater = new ZLibStream(input, CompressionMode.Decompress, leaveOpen: false);
             var offset = 0;
             while (offset < inflated.Length)
             {
