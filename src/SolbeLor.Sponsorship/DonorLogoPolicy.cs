@@ -19,7 +19,7 @@ public static class DonorLogoPolicy
         width = 0;
         height = 0;
         if (bytes.Length is < 57 or > MaximumLogoBytes
-            || !bytes[..8].SequenceEqual(PngSignature)
+            || !bytes[..PngSignature.Length].SequenceEqual(PngSignature)
             || !TryValidateChunks(bytes, out var decodedWidth, out var decodedHeight, out var imageData)
             || decodedWidth is < MinimumLogoDimension or > MaximumLogoDimension
             || decodedHeight is < MinimumLogoDimension or > MaximumLogoDimension)
@@ -53,7 +53,7 @@ public static class DonorLogoPolicy
         var hasHeader = false;
         var hasData = false;
         var hasEnd = false;
-        var position = 8;
+        var position = PngSignature.Length;
         using var compressed = new MemoryStream(Math.Min(bytes.Length, MaximumLogoBytes));
         while (position <= bytes.Length - 12)
         {
@@ -80,7 +80,7 @@ public static class DonorLogoPolicy
             }
             if (type.SequenceEqual("IHDR"u8))
             {
-                if (hasHeader || position != 8 || length != 13 || hasData)
+                if (hasHeader || position != PngSignature.Length || length != 13 || hasData)
                 {
                     return false;
                 }
