@@ -183,7 +183,7 @@ public static class DonorLogoPolicy
             crc ^= value;
             for (var bit = 0; bit < 8; bit++)
             {
-                crc = (crc >> 1) ^ (uint)(unchecked((int)0xEDB88320) & -(int)(crc & 1));
+                crc = (crc >> 1) ^ (0xEDB88320 & (uint)-(int)(crc & 1));
             }
         }
         return crc ^ uint.MaxValue;
